@@ -1,0 +1,22 @@
+using System.IO;
+
+namespace ClientUpdater.Tasks
+{
+    public class DeleteDefaultFiltersTask : ITask
+    {
+        public string ApplicationFolder
+        { get; set; }
+
+        public DeleteDefaultFiltersTask(string applicationFolder)
+        {
+            ApplicationFolder = applicationFolder;
+        }
+
+        public void Execute()
+        {
+            // File.Delete does not throw when the file is already gone, so running this twice is
+            // harmless.
+            File.Delete(Path.Combine(ApplicationFolder, "DefaultFilters.xml"));
+        }
+    }
+}
