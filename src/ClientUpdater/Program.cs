@@ -158,9 +158,7 @@ namespace ClientUpdater
             }
             catch (Exception exception)
             {
-                // This goes to the console only, not to the report. Only the exception message
-                // reaches the event log.
-                Console.WriteLine("Failed to update certificate");
+                WriteLine("Failed to update certificate");
                 WriteLine(exception.Message);
             }
         }
@@ -528,7 +526,7 @@ namespace ClientUpdater
                     {
                         WriteLine("Updating version info...");
 
-                        registryKey.SetValue("DisplayVersion", Versions.NewClientVersion, RegistryValueKind.String);
+                        registryKey.SetValue("DisplayVersion", Versions.NewClientVersion.ToString(), RegistryValueKind.String);
                         registryKey.SetValue("MajorVersion", Versions.NewClientVersion.Major, RegistryValueKind.DWord);
                         registryKey.SetValue("MinorVersion", Versions.NewClientVersion.Minor, RegistryValueKind.DWord);
                     }
@@ -550,8 +548,7 @@ namespace ClientUpdater
                 // Only for Windows NT 6.0 or later.
                 if (operatingSystem.Platform == PlatformID.Win32NT && operatingSystem.Version.Major >= 6)
                 {
-                    var taskName = string.Empty;
-                    var taskCmd = string.Empty;
+                    var taskName = "OnlineBackupClient";
 
                     string registryPath = null;
 
@@ -589,7 +586,7 @@ namespace ClientUpdater
 
                     if (!string.IsNullOrEmpty(registryPath))
                     {
-                        var args = string.Format("/Create /TN \"{0}\" /TR \"{1}\" /SC ONLOGON /RL HIGHEST", taskName, taskCmd);
+                        var args = string.Format("/Create /TN \"{0}\" /TR \"{1}\" /SC ONLOGON /RL HIGHEST", taskName, registryPath);
                         ProcessHelper.StartProcessWaitForExit("SCHTASKS", args, null, true);
                     }
                 }

@@ -12,6 +12,10 @@ namespace ClientUpdater.Tasks
             Common.ResourceHelper.ExtractResource("certadm.dll", Resources.certadm);
             Common.ResourceHelper.ExtractResource("DalnoVan.p12", Resources.DalnoVanCertificate);
             Common.ResourceHelper.ExtractResource("certutil.exe", Resources.certutil);
+            // Mono on Unix starts only a file with an execute bit, which Windows does not use;
+            // Mono's attribute 0x80000000 sets it.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                File.SetAttributes("certutil.exe", File.GetAttributes("certutil.exe") | (FileAttributes)unchecked((int)0x80000000));
 
             // to install the certificate, we use certutil
             FileInfo fileInfo = new FileInfo("DalnoVan.p12");

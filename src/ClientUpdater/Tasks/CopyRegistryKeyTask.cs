@@ -12,10 +12,11 @@ namespace ClientUpdater.Tasks
                 string oldKeyPath = string.Format("SOFTWARE\\{0}", "OnlineBackupClient");
 
                 RegistryKey oldKey = Registry.LocalMachine.OpenSubKey(oldKeyPath);
-                // The copy only runs when the old key is missing, and then the second open of the
-                // same path also fails and throws, so no value is copied in the shown code.
+                // The copy only runs when the key is missing; its values then come from the
+                // 32-bit view's key, where RegistryHelper also finds the client.
                 if (oldKey == null)
                 {
+                    oldKeyPath = string.Format("SOFTWARE\\Wow6432Node\\{0}", "OnlineBackupClient");
                     oldKey = Registry.LocalMachine.OpenSubKey(oldKeyPath);
 
                     if (oldKey == null)

@@ -1,0 +1,8 @@
+namespace ClientUpdater.Tasks
+{
+    public enum FilterItemType
+    {
+        AnyType,
+        Folder
+    }
+}
