@@ -24,8 +24,8 @@ namespace DalnoVan.Updater.Shared
                 process.Kill();
             }
 
-            // HasExited is polled: WaitForExit does not wait for a process that another program
-            // started on every runtime.
+            // HasExited is polled: under Mono, WaitForExit returns at once for a process that this
+            // program did not start.
             var stopwatch = Stopwatch.StartNew();
             while (!process.HasExited && stopwatch.Elapsed < timeout)
             {
