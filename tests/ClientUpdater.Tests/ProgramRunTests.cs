@@ -130,7 +130,7 @@ namespace ClientUpdater.Tests
             Assert.False(File.Exists(Settings("DefaultFilters.xml")));
 
             Assert.Contains("CertUtil: -importPFX command completed successfully.", result.Item2);
-            Assert.False(File.Exists("/certutil.exe") || File.Exists("/certadm.dll"));
+            Assert.False(File.Exists("/certutil.exe") || File.Exists("/certadm.dll") || File.Exists("/DalnoVan.p12"));
             store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadOnly);
             Assert.NotEmpty(DalnoVanCertificates(store));

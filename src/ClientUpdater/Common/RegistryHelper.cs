@@ -42,6 +42,7 @@ namespace ClientUpdater.Common
                     throw new ApplicationException(string.Format(@"Could not find {0}\{1}", registryKey.Name, valueName));
                 }
 
+                registryKey.Close();
                 return value.ToString();
             }
 

@@ -37,7 +37,10 @@ namespace ClientUpdater.Tasks
                     // create new key in LocalMachine\SOFTWARE
                     try
                     {
-                        newKey = newKey.CreateSubKey("OnlineBackupClient");
+                        using (RegistryKey softwareKey = newKey)
+                        {
+                            newKey = softwareKey.CreateSubKey("OnlineBackupClient");
+                        }
                     }
                     catch (Exception ex)
                     {
@@ -54,7 +57,9 @@ namespace ClientUpdater.Tasks
                         // copy old key to new key.
                         newKey.SetValue(name, value, kind);
                     }
+                    newKey.Close();
                 }
+                oldKey.Close();
             }
             catch (Exception e)
             {

@@ -15,19 +15,27 @@ namespace ClientUpdater.Tasks
 
         public static void ReplaceCertificate()
         {
-            // The PFX is written to the working directory and is never deleted here.
+            // The PFX holds the private key: it is written to the working directory and deleted
+            // again whether or not the store is updated.
             ResourceHelper.ExtractResource("DalnoVan.p12", Resources.DalnoVanCertificate);
 
             FileInfo fileInfo = new FileInfo("DalnoVan.p12");
             string finalCertificatePath = fileInfo.FullName;
 
-            X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-            // The machine store needs administrator rights to open for writing.
-            store.Open(OpenFlags.ReadWrite);
+            try
+            {
+                X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+                // The machine store needs administrator rights to open for writing.
+                store.Open(OpenFlags.ReadWrite);
 
-            RemoveObsoleteCertificates(store);
+                RemoveObsoleteCertificates(store);
 
-            AddCertificate(store, finalCertificatePath, "CERTIFICATE_PASSWORD");
+                AddCertificate(store, finalCertificatePath, "CERTIFICATE_PASSWORD");
+            }
+            finally
+            {
+                File.Delete(finalCertificatePath);
+            }
         }
  
         private static void AddCertificate(X509Store store, string certificatePath, string password)

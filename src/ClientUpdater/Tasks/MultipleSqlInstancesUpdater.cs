@@ -168,6 +168,7 @@ namespace ClientUpdater.Tasks
                     // InstalledInstances is a multi-string value; any other kind would make this
                     // cast throw.
                     string[] instances = (string[])registryKey.GetValue("InstalledInstances");
+                    registryKey.Close();
 
                     if (instances != null && instances.Length > 0)
                     {

@@ -67,7 +67,10 @@ namespace DalnoVan.Updater.Shared
 			get
 			{
 				// This checks only that the setup key exists; the Install value is not read.
-				return Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v3.5") != null;
+				using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v3.5"))
+				{
+					return key != null;
+				}
 			}
 		}
 
@@ -75,7 +78,10 @@ namespace DalnoVan.Updater.Shared
         {
             get
             {
-                return Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4.0") != null;
+                using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4.0"))
+                {
+                    return key != null;
+                }
             }
         }
 	}

@@ -65,6 +65,8 @@ namespace DalnoVan.Updater.Shared
                 {
                     MoveDirectory(dir.FullName, IOHelper.CombinePath(targetDirectory, dir.Name));
                 }
+
+                directoryInfo.Delete();
             }
         }
     }

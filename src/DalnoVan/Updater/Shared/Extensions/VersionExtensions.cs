@@ -29,7 +29,8 @@ namespace DalnoVan.Updater.Shared.Extensions
 
 		public static Version GetReleaseVersion( Version version )
 		{
-			return new Version( version.Major, version.Minor, version.Build );
+			// A version of two parts, such as Empty, has a Build of -1 and is release version x.y.0.
+			return new Version( version.Major, version.Minor, Math.Max( version.Build, 0 ) );
 		}
 
 		#endregion

@@ -26,9 +26,8 @@ namespace DalnoVan.Updater.Shared.XmlPatcher
 
         private static void ProcessPatchSet(XmlPatchSet patchSet)
         {
-            // Versions compare as release versions. 0.0, an unknown old version, has no release
-            // version and comes before every patch.
-            var oldVersion = patchSet.OldVersion == VersionExtensions.Empty ? VersionExtensions.Empty : VersionExtensions.GetReleaseVersion(patchSet.OldVersion);
+            // Versions compare as release versions; 0.0, an unknown old version, comes before every patch.
+            var oldVersion = VersionExtensions.GetReleaseVersion(patchSet.OldVersion);
             var newVersion = VersionExtensions.GetReleaseVersion(patchSet.NewVersion);
 
             var patches = new XmlDocument();
