@@ -410,13 +410,13 @@ namespace ClientUpdater
 
             try
             {
-                var x64SubFolder = EnvironmentEx.Is64Bit ? "x64" : "x86";
-                var x64Folder = IOHelper.CombinePath(fromDirectory, x64SubFolder);
+                var platformSubFolder = EnvironmentEx.Is64Bit ? "x64" : "x86";
+                var platformFolder = IOHelper.CombinePath(fromDirectory, platformSubFolder);
 
                 var sourceFiles = new List<string>();
                 // Platform-specific DLLs are listed first, then the top-level files. A top-level
                 // file with the same name is copied later and so overwrites the platform one.
-                sourceFiles.AddRange(Directory.GetFiles(x64Folder, "*.dll"));
+                sourceFiles.AddRange(Directory.GetFiles(platformFolder, "*.dll"));
                 sourceFiles.AddRange(Directory.GetFiles(fromDirectory));
 
                 foreach (var sourceFile in sourceFiles)
@@ -470,13 +470,13 @@ namespace ClientUpdater
 
         private static void DeleteOldFiles()
         {
-            var i = 0;
+            var oldFileCount = 0;
             try
             {
-                var updaterFolder = new DirectoryInfo(LocationHelper.ApplicationFolder);
-                if (updaterFolder.Exists)
+                var applicationFolder = new DirectoryInfo(LocationHelper.ApplicationFolder);
+                if (applicationFolder.Exists)
                 {
-                    var oldFiles = updaterFolder.GetFiles("*.old");
+                    var oldFiles = applicationFolder.GetFiles("*.old");
                     if (oldFiles.Length > 0)
                     {
                         WriteLine("Deleting old files...");
@@ -486,7 +486,7 @@ namespace ClientUpdater
                     {
                         WriteLine("> Deleting the file '{0}'...", oldFile.Name);
 
-                        i++;
+                        oldFileCount++;
 
                         // Up to 5 attempts, 5 s apart, on IOException only. Other exceptions abort
                         // deleting the remaining files.
@@ -510,7 +510,7 @@ namespace ClientUpdater
                 WriteLine("Failed to delete old files: {0}", exception.Message);
             }
 
-            if (i > 0)
+            if (oldFileCount > 0)
             {
                 WriteLine("DeleteOldFiles done");
             }
@@ -613,11 +613,11 @@ namespace ClientUpdater
         {
             try
             {
-                var tempDir = LocationHelper.UpdateFolder.TrimEnd(Path.DirectorySeparatorChar) + ".cmd";
-                File.WriteAllText(tempDir, string.Format(Resources.PostUpdateCmdFormat, LocationHelper.UpdateFolder));
-                var tempDirInfo = new FileInfo(tempDir);
+                var cmdFilePath = LocationHelper.UpdateFolder.TrimEnd(Path.DirectorySeparatorChar) + ".cmd";
+                File.WriteAllText(cmdFilePath, string.Format(Resources.PostUpdateCmdFormat, LocationHelper.UpdateFolder));
+                var cmdFileInfo = new FileInfo(cmdFilePath);
 
-                ProcessHelper.StartProcess(tempDir, null, tempDirInfo.DirectoryName, true);
+                ProcessHelper.StartProcess(cmdFilePath, null, cmdFileInfo.DirectoryName, true);
             }
             catch (Exception exception)
             {
