@@ -45,12 +45,12 @@ namespace ClientUpdater.Tasks
 
         private static void MakeCopy(string sourceSchedule)
         {
-            var flInfo = new FileInfo(sourceSchedule);
+            var fileInfo = new FileInfo(sourceSchedule);
 
-            if (flInfo.Exists)
+            if (fileInfo.Exists)
             {
-                string destinationSchedulePath = IOHelper.CombinePath(flInfo.Directory.FullName, flInfo.Name + ".bak");
-                flInfo.CopyTo(destinationSchedulePath, true);
+                string destinationSchedulePath = IOHelper.CombinePath(fileInfo.Directory.FullName, fileInfo.Name + ".bak");
+                fileInfo.CopyTo(destinationSchedulePath, true);
             }
         }
 

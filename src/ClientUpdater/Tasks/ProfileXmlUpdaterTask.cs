@@ -16,10 +16,10 @@ namespace ClientUpdater.Tasks
         public void Execute()
         {
             UpdateMyDocumentsProfileXml();
-            UpdateDeskopProfileXml();
+            UpdateDesktopProfileXml();
         }
 
-        private void UpdateDeskopProfileXml()
+        private void UpdateDesktopProfileXml()
         {
             // The Desktop profile gets the MyDocuments folders plus $MYOUTLOOK$.
             string[] folders = new string[] { "$COOKIES$", "$MYDOC$", "$MYFAV$", "$DESKTOP$", "$MYOUTLOOK$" };
@@ -41,7 +41,7 @@ namespace ClientUpdater.Tasks
             // The profile must exist and contain a paths element, otherwise this throws a
             // NullReferenceException.
             XmlNode profileNode = profileXml.SelectSingleNode(string.Format("profiles/profile[id={0}]", profileId));
-            XmlNode newNode = profileNode.SelectSingleNode("paths");
+            XmlNode pathsNode = profileNode.SelectSingleNode("paths");
             foreach (string folder in folders)
             {
                 // Each folder is added only if no paths element already has a path with that text,
@@ -50,7 +50,7 @@ namespace ClientUpdater.Tasks
                 if (folderNode == null)
                 {
                     XmlElement newPath = XmlHelper.CreateXmlElement(profileXml, "path", folder);
-                    newNode.AppendChild(newPath);
+                    pathsNode.AppendChild(newPath);
                 }
             }
 

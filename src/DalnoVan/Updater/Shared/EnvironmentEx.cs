@@ -18,12 +18,12 @@ namespace DalnoVan.Updater.Shared
 
 		private static bool Is32BitProcessOn64BitProcessor()
 		{
-			bool retVal;
+			bool isWow64Process;
 
-			// The result of the call is ignored; if it fails, retVal is read as it came back.
-			Win32Process.IsWow64Process(Process.GetCurrentProcess().Handle, out retVal);
+			// The result of the call is ignored; if it fails, isWow64Process is read as it came back.
+			Win32Process.IsWow64Process(Process.GetCurrentProcess().Handle, out isWow64Process);
 
-			return retVal;
+			return isWow64Process;
 		}
 
 		public static Version WindowsVersion
