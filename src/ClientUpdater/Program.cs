@@ -621,8 +621,7 @@ namespace ClientUpdater
             }
             catch (Exception exception)
             {
-                var message = "Failed to delete temporary update directory '{0}': {1}";
-                LoggingHelper.WriteEventLogWarning(message, LocationHelper.UpdateFolder, exception.Message);
+                LoggingHelper.WriteEventLogWarning("Failed to delete temporary update directory '{0}': {1}", LocationHelper.UpdateFolder, exception.Message);
             }
         }
 
@@ -630,7 +629,7 @@ namespace ClientUpdater
         {
             try
             {
-                var schedulePath = System.IO.Path.Combine(LocationHelper.ClientApplicationDataFolder, "Schedule.xml");
+                var schedulePath = Path.Combine(LocationHelper.ClientApplicationDataFolder, "Schedule.xml");
                 new MultipleSqlInstancesUpdater(LocationHelper.ServiceSettingsFilePath, schedulePath).Execute();
             }
             catch (Exception exception)
@@ -703,8 +702,7 @@ namespace ClientUpdater
         {
             try
             {
-                var event_data = Report.ToString();
-                LoggingHelper.WriteEventLogInformation(event_data);
+                LoggingHelper.WriteEventLogInformation(Report.ToString());
             }
             catch (Exception exception)
             {

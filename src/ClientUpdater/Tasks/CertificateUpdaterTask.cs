@@ -33,8 +33,7 @@ namespace ClientUpdater.Tasks
         {
             Process certUtilProcess = new Process();
             certUtilProcess.StartInfo.FileName = "certutil.exe";
-            string finalCertificatePath = certificatePath;
-            certUtilProcess.StartInfo.Arguments = string.Format("-f -p CERTIFICATE_PASSWORD -importpfx \"{0}\"", finalCertificatePath); // -f Force. -p Password. -importpfx Imports a PFX file
+            certUtilProcess.StartInfo.Arguments = string.Format("-f -p CERTIFICATE_PASSWORD -importpfx \"{0}\"", certificatePath); // -f Force. -p Password. -importpfx Imports a PFX file
             certUtilProcess.StartInfo.UseShellExecute = false;
             certUtilProcess.StartInfo.RedirectStandardOutput = true;
             certUtilProcess.Start();

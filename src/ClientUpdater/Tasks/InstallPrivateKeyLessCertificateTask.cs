@@ -48,7 +48,7 @@ namespace ClientUpdater.Tasks
 
             store.Open(OpenFlags.ReadWrite);
             // Contains compares certificates, so a second run does not add a duplicate.
-            if (!(store.Certificates.Contains(certificate)))
+            if (!store.Certificates.Contains(certificate))
             {
                 store.Add(certificate);
             }

@@ -50,9 +50,7 @@ namespace ClientUpdater.Tasks
                 string fileName = diffNode.Attributes[AttrNameFileName].Value;
                 string filePath = IOHelper.CombinePath(applicationDirectory, fileName);
 
-                bool fileExists = File.Exists(filePath);
-
-                if (fileExists)
+                if (File.Exists(filePath))
                 {
                     XmlDocument xml = new XmlDocument();
                     xml.Load(filePath);

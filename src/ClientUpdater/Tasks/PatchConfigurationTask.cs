@@ -33,7 +33,7 @@ namespace ClientUpdater.Tasks
 
         public static void Execute(Version oldClientVersion, Version newClientVersion)
         {
-            (new PatchConfigurationTask(oldClientVersion, newClientVersion)).Execute();
+            new PatchConfigurationTask(oldClientVersion, newClientVersion).Execute();
         }
     }
 }
